@@ -63,7 +63,8 @@ namespace resequence_pgsql
     {
         private SshClient? _client;
         private ForwardedPortLocal? _tunnel;
-        private string _ipaddress = "192.168.0.108";
+        // The environment variable PGHELPER_IP, when set, takes the place of the built-in host.
+        private string _ipaddress = Environment.GetEnvironmentVariable("PGHELPER_IP") ?? "192.168.0.108";
         private string _username = "dbadmin";
         private string _pwd = "<password>";
         private string _localip = "127.0.0.1";
@@ -133,10 +134,8 @@ namespace resequence_pgsql
 
                             // The value comes from the sequence's current last_value, so a
                             // sequence that was never called still restarts at last_value + 1.
-                            // Values above Int32 range make Convert.ToInt32 throw and stop the
-                            // loop partway.
                             cmd.CommandText = string.Format("SELECT last_value + 1 from \"{0}\"", seqName);
-                            var lastid = Convert.ToInt32(cmd.ExecuteScalar());
+                            var lastid = Convert.ToInt64(cmd.ExecuteScalar());
 
                             // The query on pg_class lists sequences from every schema, but this
                             // statement always targets public, so a sequence in another schema
