@@ -10,19 +10,20 @@ namespace tests;
 // run ResequenceTables stay in this class, so that xunit never runs two at once.
 public class PGHelperTests
 {
-    private static string Sql(string sql)
+    private static string Sql(string sql, string name = "", int calls = 0)
     {
         using var conn = new NpgsqlConnection("Host=127.0.0.1;Port=5432;Username=dbadmin;Password=<password>;Database=cm");
         conn.Open();
         using var cmd = new NpgsqlCommand(sql, conn);
+        cmd.Parameters.AddWithValue("name", name);
+        cmd.Parameters.AddWithValue("calls", calls);
         return Convert.ToString(cmd.ExecuteScalar()) ?? "";
     }
 
     private static void MakeSequence(string name, string start, int calls)
     {
         Sql($"DROP SEQUENCE IF EXISTS {name}; CREATE SEQUENCE {name} START {start};");
-        for (int i = 0; i < calls; i++)
-            Sql($"SELECT nextval('{name.Replace("'", "''")}')");
+        Sql("SELECT nextval(@name::regclass) FROM generate_series(1, @calls)", name, calls);
     }
 
     private static string State(string name) => Sql($"SELECT last_value || ':' || is_called FROM {name}");
